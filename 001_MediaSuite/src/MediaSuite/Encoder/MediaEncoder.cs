@@ -200,8 +200,8 @@ namespace MediaSuite.Encoder
                     {
                         // The storage object at byte 2900 of the native settings is released
                         // before the settings block itself is freed.
-                        NativeSettingsStorage* m_EncoderSettingsGuid = (NativeSettingsStorage*)((byte*)m_EncoderSettings + 2900);
-                        Module1.rr((NativeStorageBase*)m_EncoderSettingsGuid);
+                        std.NativeSettingsStorage* m_EncoderSettingsGuid = (std.NativeSettingsStorage*)((byte*)m_EncoderSettings + 2900);
+                        Module1.rr((std.NativeStorageBase*)m_EncoderSettingsGuid);
                         Module1.delete(m_EncoderSettings);
                     }
                     currSettings.NativeSettings = null;
@@ -602,7 +602,7 @@ namespace MediaSuite.Encoder
             // Pick the transition that we want to use, setting the encoder framerate, duration, and pixel format
             switch (tranType)
             {
-                case TransitionType.AccordionLeft:
+                case TransitionType.AccordionHorizontalSingle:
                     {
                         // The size passed to new is the native object size for this transition
                         // class and must match it.
@@ -637,7 +637,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.AccordionRight:
+                case TransitionType.AccordionHorizontalDouble:
                     {
                         CAccordianTransition* tran = (CAccordianTransition*)0;
                         bool allocSucceeded = false;
@@ -666,7 +666,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.AccordionToCenter:
+                case TransitionType.AccordionVerticalSingle:
                     {
                         CAccordianTransition* tran = (CAccordianTransition*)0;
                         bool allocSucceeded = false;
@@ -695,7 +695,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.AccordionToOutside:
+                case TransitionType.AccordionVerticalDouble:
                     {
                         CAccordianTransition* tran = (CAccordianTransition*)0;
                         bool allocSucceeded = false;
@@ -725,7 +725,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.BubblesIn:
+                case TransitionType.Bubbles:
                     {
                         // BubblesIn and BubblesOut differ only in the last flag.
                         CBubblesTransition* tran = (CBubblesTransition*)0;
@@ -756,7 +756,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.BubblesOut:
+                case TransitionType.BubblesStatic:
                     {
                         CBubblesTransition* tran = (CBubblesTransition*)0;
                         bool allocSucceeded = false;
@@ -785,7 +785,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CenterClockwise:
+                case TransitionType.CenterAppear:
                     {
                         CCenterTransition* tran = (CCenterTransition*)0;
                         bool allocSucceeded = false;
@@ -816,7 +816,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CenterCounterclockwise:
+                case TransitionType.CenterDisappear:
                     {
                         CCenterTransition* tran = (CCenterTransition*)0;
                         bool allocSucceeded = false;
@@ -845,7 +845,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CenterRotate:
+                case TransitionType.CenterAppearRotate:
                     {
                         CCenterTransition* tran = (CCenterTransition*)0;
                         bool allocSucceeded = false;
@@ -874,7 +874,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CenterZoomIn:
+                case TransitionType.CenterDisappearRotate:
                     {
                         CCenterTransition* tran = (CCenterTransition*)0;
                         bool allocSucceeded = false;
@@ -903,7 +903,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CrumpleTransitionIn:
+                case TransitionType.CrumpleLeft:
                     {
                         CCrumpleTransition* tran = (CCrumpleTransition*)0;
                         bool allocSucceeded = false;
@@ -934,7 +934,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CrumpleTransitionInCrush:
+                case TransitionType.CrumpleRight:
                     {
                         CCrumpleTransition* tran = (CCrumpleTransition*)0;
                         bool allocSucceeded = false;
@@ -963,7 +963,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CrumpleTransitionOut:
+                case TransitionType.FoldLeft:
                     {
                         CCrumpleTransition* tran = (CCrumpleTransition*)0;
                         bool allocSucceeded = false;
@@ -992,7 +992,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.CrumpleTransitionOutDash:
+                case TransitionType.FoldRight:
                     {
                         CCrumpleTransition* tran = (CCrumpleTransition*)0;
                         bool allocSucceeded = false;
@@ -1022,7 +1022,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.DiscoToCenter:
+                case TransitionType.DiscoAppear:
                     {
                         CDiscoTransition* tran = (CDiscoTransition*)0;
                         bool allocSucceeded = false;
@@ -1051,7 +1051,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DiscoToCorners:
+                case TransitionType.DiscoAppearRotate:
                     {
                         CDiscoTransition* tran = (CDiscoTransition*)0;
                         bool allocSucceeded = false;
@@ -1080,7 +1080,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DiscoToTL:
+                case TransitionType.DiscoDisappear:
                     {
                         CDiscoTransition* tran = (CDiscoTransition*)0;
                         bool allocSucceeded = false;
@@ -1109,7 +1109,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DiscoToTR:
+                case TransitionType.DiscoDisappearRotate:
                     {
                         CDiscoTransition* tran = (CDiscoTransition*)0;
                         bool allocSucceeded = false;
@@ -1138,7 +1138,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DoorIn:
+                case TransitionType.DoorHorizontalOpen:
                     {
                         CDoorTransition* tran = (CDoorTransition*)0;
                         bool allocSucceeded = false;
@@ -1167,7 +1167,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DoorOut:
+                case TransitionType.DoorHorizontalClose:
                     {
                         CDoorTransition* tran = (CDoorTransition*)0;
                         bool allocSucceeded = false;
@@ -1196,7 +1196,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DoorVertical:
+                case TransitionType.DoorVerticalOpen:
                     {
                         CDoorTransition* tran = (CDoorTransition*)0;
                         bool allocSucceeded = false;
@@ -1225,7 +1225,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.DoorHorizontal:
+                case TransitionType.DoorVerticalClose:
                     {
                         CDoorTransition* tran = (CDoorTransition*)0;
                         bool allocSucceeded = false;
@@ -1254,7 +1254,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.FlipHorizontal:
+                case TransitionType.PageFlipUp:
                     {
                         CFlipPageTransition* tran = (CFlipPageTransition*)0;
                         bool allocSucceeded = false;
@@ -1286,7 +1286,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.FlipInverseVertical:
+                case TransitionType.PageFlipDown:
                     {
                         CFlipPageTransition* tran = (CFlipPageTransition*)0;
                         bool allocSucceeded = false;
@@ -1315,7 +1315,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.FlipInverseHorizontal:
+                case TransitionType.PageFlipLeft:
                     {
                         CFlipPageTransition* tran = (CFlipPageTransition*)0;
                         bool allocSucceeded = false;
@@ -1344,7 +1344,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.FlipVertical:
+                case TransitionType.PageFlipRight:
                     {
                         CFlipPageTransition* tran = (CFlipPageTransition*)0;
                         bool allocSucceeded = false;
@@ -1374,7 +1374,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.SideFold4:
+                case TransitionType.HorizontalFlip:
                     {
                         CFlipTurnTransition* tran = (CFlipTurnTransition*)0;
                         bool allocSucceeded = false;
@@ -1405,7 +1405,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SideFoldX4:
+                case TransitionType.VerticalFlip:
                     {
                         CFlipTurnTransition* tran = (CFlipTurnTransition*)0;
                         bool allocSucceeded = false;
@@ -1435,7 +1435,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.ToppleOver:
+                case TransitionType.Spin:
                     {
                         CFlipTurnTransition* tran = (CFlipTurnTransition*)0;
                         bool allocSucceeded = false;
@@ -1464,7 +1464,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.Marbles:
+                case TransitionType.CircleFill:
                     {
                         CMarblesTransition* tran = (CMarblesTransition*)0;
                         bool allocSucceeded = false;
@@ -1494,7 +1494,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.BrushFromBottom:
+                case TransitionType.Fence:
                     {
                         CPaintTransition* tran = (CPaintTransition*)0;
                         bool allocSucceeded = false;
@@ -1523,7 +1523,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.BrushFromLeft:
+                case TransitionType.Paint:
                     {
                         CPaintTransition* tran = (CPaintTransition*)0;
                         bool allocSucceeded = false;
@@ -1552,7 +1552,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.BrushFromRight:
+                case TransitionType.Rings:
                     {
                         CPaintTransition* tran = (CPaintTransition*)0;
                         bool allocSucceeded = false;
@@ -1581,7 +1581,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.BrushFromTop:
+                case TransitionType.Bricks:
                     {
                         CPaintTransition* tran = (CPaintTransition*)0;
                         bool allocSucceeded = false;
@@ -1611,7 +1611,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.PeelFromBottomInBottom:
+                case TransitionType.PeelUp:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1642,7 +1642,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromBottomInTop:
+                case TransitionType.PeelDown:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1671,7 +1671,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromBottomOutBottom:
+                case TransitionType.PeelLeft:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1700,7 +1700,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromBottomOutTop:
+                case TransitionType.PeelRight:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1729,7 +1729,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromTopInBottom:
+                case TransitionType.RollUp:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1758,7 +1758,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromTopInTop:
+                case TransitionType.RollDown:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1787,7 +1787,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromTopOutBottom:
+                case TransitionType.RollLeft:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1816,7 +1816,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PeelFromTopOutTop:
+                case TransitionType.RollRight:
                     {
                         CPeelTransition* tran = (CPeelTransition*)0;
                         bool allocSucceeded = false;
@@ -1846,7 +1846,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.FunnelLeft:
+                case TransitionType.FunnelUp:
                     {
                         CFunnelTransition* tran = (CFunnelTransition*)0;
                         bool allocSucceeded = false;
@@ -1875,7 +1875,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.FunnelRight:
+                case TransitionType.FunnelDown:
                     {
                         CFunnelTransition* tran = (CFunnelTransition*)0;
                         bool allocSucceeded = false;
@@ -1904,7 +1904,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.FunnelTop:
+                case TransitionType.FunnelLeft:
                     {
                         CFunnelTransition* tran = (CFunnelTransition*)0;
                         bool allocSucceeded = false;
@@ -1933,7 +1933,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.FunnelBottom:
+                case TransitionType.FunnelRight:
                     {
                         CFunnelTransition* tran = (CFunnelTransition*)0;
                         bool allocSucceeded = false;
@@ -1963,7 +1963,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.PushFromLeft:
+                case TransitionType.PushUp:
                     {
                         CPushTransition* tran = (CPushTransition*)0;
                         bool allocSucceeded = false;
@@ -1992,7 +1992,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PushFromRight:
+                case TransitionType.PushDown:
                     {
                         CPushTransition* tran = (CPushTransition*)0;
                         bool allocSucceeded = false;
@@ -2021,7 +2021,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PushFromTop:
+                case TransitionType.PushLeft:
                     {
                         CPushTransition* tran = (CPushTransition*)0;
                         bool allocSucceeded = false;
@@ -2050,7 +2050,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.PushFromBottom:
+                case TransitionType.PushRight:
                     {
                         CPushTransition* tran = (CPushTransition*)0;
                         bool allocSucceeded = false;
@@ -2110,7 +2110,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.ScratchFromBottom:
+                case TransitionType.Static:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2140,7 +2140,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ScratchFromBottomMirrorVertical:
+                case TransitionType.Slash:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2169,7 +2169,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ScratchFromLeft:
+                case TransitionType.Laser:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2198,7 +2198,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ScratchFromLeftMirrorHorizontal:
+                case TransitionType.Fountain:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2227,7 +2227,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ScratchFromRight:
+                case TransitionType.Ring:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2256,7 +2256,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ScratchFromRightMirrorHorizontal:
+                case TransitionType.VerticalLine:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2285,7 +2285,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ScratchFromTop:
+                case TransitionType.HorizontalLine:
                     {
                         CScratchTransition* tran = (CScratchTransition*)0;
                         bool allocSucceeded = false;
@@ -2315,7 +2315,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.ShuffleBody:
+                case TransitionType.ShuffleUp:
                     {
                         CShuffleTransition* tran = (CShuffleTransition*)0;
                         bool allocSucceeded = false;
@@ -2344,7 +2344,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ShuffleHead:
+                case TransitionType.ShuffleDown:
                     {
                         CShuffleTransition* tran = (CShuffleTransition*)0;
                         bool allocSucceeded = false;
@@ -2373,7 +2373,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ShuffleHeadAndBody:
+                case TransitionType.ShuffleLeft:
                     {
                         CShuffleTransition* tran = (CShuffleTransition*)0;
                         bool allocSucceeded = false;
@@ -2402,7 +2402,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.ShuffleTail:
+                case TransitionType.ShuffleRight:
                     {
                         CShuffleTransition* tran = (CShuffleTransition*)0;
                         bool allocSucceeded = false;
@@ -2432,7 +2432,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.SlantRollInBottomLeftTopRight:
+                case TransitionType.RollInTopLeft:
                     {
                         CSlantRollIn* tran = (CSlantRollIn*)0;
                         bool allocSucceeded = false;
@@ -2461,7 +2461,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollInBottomRightTopLeft:
+                case TransitionType.RollInTopRight:
                     {
                         CSlantRollIn* tran = (CSlantRollIn*)0;
                         bool allocSucceeded = false;
@@ -2490,7 +2490,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollInTopLeftToBottomRight:
+                case TransitionType.RollInBottomLeft:
                     {
                         CSlantRollIn* tran = (CSlantRollIn*)0;
                         bool allocSucceeded = false;
@@ -2519,7 +2519,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollInTopRightToBottomLeft:
+                case TransitionType.RollInBottomRight:
                     {
                         CSlantRollIn* tran = (CSlantRollIn*)0;
                         bool allocSucceeded = false;
@@ -2548,7 +2548,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollOutBottomLeftTopRight:
+                case TransitionType.RollOutTopRight:
                     {
                         CSlantRollOutTransition* tran = (CSlantRollOutTransition*)0;
                         bool allocSucceeded = false;
@@ -2579,7 +2579,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollOutBottomRightTopLeft:
+                case TransitionType.RollOutTopLeft:
                     {
                         CSlantRollOutTransition* tran = (CSlantRollOutTransition*)0;
                         bool allocSucceeded = false;
@@ -2608,7 +2608,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollOutTopLeftToBottomRight:
+                case TransitionType.RollOutBottomRight:
                     {
                         CSlantRollOutTransition* tran = (CSlantRollOutTransition*)0;
                         bool allocSucceeded = false;
@@ -2637,7 +2637,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantRollOutTopRightToBottomLeft:
+                case TransitionType.RollOutBottomLeft:
                     {
                         CSlantRollOutTransition* tran = (CSlantRollOutTransition*)0;
                         bool allocSucceeded = false;
@@ -2666,7 +2666,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantWipeFromTopLeft:
+                case TransitionType.SlantWipeTopLeft:
                     {
                         CSlantWipeTransition* tran = (CSlantWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -2697,7 +2697,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantWipeFromTopRight:
+                case TransitionType.SlantWipeTopRight:
                     {
                         CSlantWipeTransition* tran = (CSlantWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -2726,7 +2726,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantWipeFromBottomRight:
+                case TransitionType.SlantWipeBottomLeft:
                     {
                         CSlantWipeTransition* tran = (CSlantWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -2755,7 +2755,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlantWipeFromBottomLeft:
+                case TransitionType.SlantWipeBottomRight:
                     {
                         CSlantWipeTransition* tran = (CSlantWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -2785,7 +2785,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.SlideInLeft:
+                case TransitionType.SlideInTop:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2814,7 +2814,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInRight:
+                case TransitionType.SlideInBottom:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2843,7 +2843,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInTLBR:
+                case TransitionType.SlideInRight:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2872,7 +2872,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInBRTL:
+                case TransitionType.SlideInLeft:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2901,7 +2901,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInBLTR:
+                case TransitionType.SlideInTopRight:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2930,7 +2930,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInTRBL:
+                case TransitionType.SlideInTopLeft:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2959,7 +2959,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInTRBL2:
+                case TransitionType.SlideInBottomRight:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -2988,7 +2988,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInBLTR2:
+                case TransitionType.SlideInBottomLeft:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -3017,7 +3017,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideInBRTL2:
+                case TransitionType.SlideInCenter:
                     {
                         CSlideInTransition* tran = (CSlideInTransition*)0;
                         bool allocSucceeded = false;
@@ -3047,7 +3047,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.SlideOutLeft:
+                case TransitionType.SlideOutTop:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3076,7 +3076,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutRight:
+                case TransitionType.SlideOutBottom:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3105,7 +3105,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutTLBR:
+                case TransitionType.SlideOutRight:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3134,7 +3134,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutBRTL:
+                case TransitionType.SlideOutLeft:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3163,7 +3163,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutBLTR:
+                case TransitionType.SlideOutTopRight:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3192,7 +3192,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutTRBL:
+                case TransitionType.SlideOutTopLeft:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3221,7 +3221,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutTRBL2:
+                case TransitionType.SlideOutBottomRight:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3250,7 +3250,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutBLTR2:
+                case TransitionType.SlideOutBottomLeft:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3279,7 +3279,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SlideOutBRTL2:
+                case TransitionType.SlideOutCenter:
                     {
                         CSlideOutTransition* tran = (CSlideOutTransition*)0;
                         bool allocSucceeded = false;
@@ -3309,7 +3309,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.Sprite1SmashedSquares:
+                case TransitionType.SpriteUp:
                     {
                         CSpriteTransition* tran = (CSpriteTransition*)0;
                         bool allocSucceeded = false;
@@ -3338,7 +3338,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.Sprite2SmashedFourquares:
+                case TransitionType.SpriteDown:
                     {
                         CSpriteTransition* tran = (CSpriteTransition*)0;
                         bool allocSucceeded = false;
@@ -3367,7 +3367,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.Sprite3Diamonds:
+                case TransitionType.SpriteLeft:
                     {
                         CSpriteTransition* tran = (CSpriteTransition*)0;
                         bool allocSucceeded = false;
@@ -3396,7 +3396,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.Sprite4Bursts:
+                case TransitionType.SpriteRight:
                     {
                         CSpriteTransition* tran = (CSpriteTransition*)0;
                         bool allocSucceeded = false;
@@ -3426,7 +3426,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.SwingBR:
+                case TransitionType.SwingOut:
                     {
                         CSwingTransition* tran = (CSwingTransition*)0;
                         bool allocSucceeded = false;
@@ -3455,7 +3455,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SwingBL:
+                case TransitionType.SwingIn:
                     {
                         CSwingTransition* tran = (CSwingTransition*)0;
                         bool allocSucceeded = false;
@@ -3484,7 +3484,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SwirlInside:
+                case TransitionType.SwirlClockWise:
                     {
                         CSwirlTransition* tran = (CSwirlTransition*)0;
                         bool allocSucceeded = false;
@@ -3513,7 +3513,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.SwirlOutside:
+                case TransitionType.SwirlAntiClockWise:
                     {
                         CSwirlTransition* tran = (CSwirlTransition*)0;
                         bool allocSucceeded = false;
@@ -3543,7 +3543,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.VenetianBlindsTransitionHorizontalIn:
+                case TransitionType.VenetianBlindsHorizontal:
                     {
                         CVenetianBlindsTransition* tran = (CVenetianBlindsTransition*)0;
                         bool allocSucceeded = false;
@@ -3572,7 +3572,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.VenetianBlindsTransitionHorizontalOut:
+                case TransitionType.VenetianBlindsVertical:
                     {
                         CVenetianBlindsTransition* tran = (CVenetianBlindsTransition*)0;
                         bool allocSucceeded = false;
@@ -3601,7 +3601,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.VenetianBlindsTransitionVerticalIn:
+                case TransitionType.VenetianBlindsCheckered:
                     {
                         CVenetianBlindsTransition* tran = (CVenetianBlindsTransition*)0;
                         bool allocSucceeded = false;
@@ -3630,7 +3630,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.VenetianBlindsTransitionVerticalOut:
+                case TransitionType.VenetianBlindsDiamond:
                     {
                         CVenetianBlindsTransition* tran = (CVenetianBlindsTransition*)0;
                         bool allocSucceeded = false;
@@ -3660,7 +3660,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.WeaveInToUpper:
+                case TransitionType.WeaveVertical:
                     {
                         CWeaveTransition* tran = (CWeaveTransition*)0;
                         bool allocSucceeded = false;
@@ -3689,7 +3689,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.WeaveInToLower:
+                case TransitionType.WeaveHorizontal:
                     {
                         CWeaveTransition* tran = (CWeaveTransition*)0;
                         bool allocSucceeded = false;
@@ -3718,7 +3718,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.WeaveOutToUpper:
+                case TransitionType.WeaveJigsaw:
                     {
                         CWeaveTransition* tran = (CWeaveTransition*)0;
                         bool allocSucceeded = false;
@@ -3747,7 +3747,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.WeaveOutToLower:
+                case TransitionType.Weave:
                     {
                         CWeaveTransition* tran = (CWeaveTransition*)0;
                         bool allocSucceeded = false;
@@ -3777,7 +3777,7 @@ namespace MediaSuite.Encoder
                     }
                     break;
 
-                case TransitionType.WipeFromLeft:
+                case TransitionType.WipeUp:
                     {
                         CWipeTransition* tran = (CWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -3806,7 +3806,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.WipeFromRight:
+                case TransitionType.WipeDown:
                     {
                         CWipeTransition* tran = (CWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -3835,7 +3835,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.WipeFromTop:
+                case TransitionType.WipeLeft:
                     {
                         CWipeTransition* tran = (CWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -3864,7 +3864,7 @@ namespace MediaSuite.Encoder
                         }
                     }
                     break;
-                case TransitionType.WipeFromBottom:
+                case TransitionType.WipeRight:
                     {
                         CWipeTransition* tran = (CWipeTransition*)0;
                         bool allocSucceeded = false;
@@ -4528,7 +4528,7 @@ namespace MediaSuite.Encoder
                 return FrameType.Audio;
             }
 
-            return FrameType.Other;
+            return FrameType.Unknown;
         }
 
         /// <summary>
@@ -4896,7 +4896,7 @@ namespace MediaSuite.Encoder
                 if (!mixed)
                 {
                     this.LastError = Lang.GetText("TEXT_MIXEDENCODER_ERROR_AUDIOMIXER");
-                    return MixAudioReturn.Success;
+                    return MixAudioReturn.Error;
                 }
                 return MixAudioReturn.Success;
             }
@@ -4919,7 +4919,7 @@ namespace MediaSuite.Encoder
                 if (!mixed)
                 {
                     this.LastError = Lang.GetText("TEXT_MIXEDENCODER_ERROR_AUDIOMIXER");
-                    return MixAudioReturn.Success;
+                    return MixAudioReturn.Error;
                 }
                 return MixAudioReturn.Success;
             }
@@ -4946,7 +4946,7 @@ namespace MediaSuite.Encoder
                 return false;
             }
             curFrameData = this.m_CurrentFrameData;
-            return fifoBuffer.FifoWrite(*(int*)((byte*)curFrameData + 40), *(int*)((byte*)curFrameData + 44));
+            return fifoBuffer.FifoWrite((byte*)*(int*)((byte*)curFrameData + 40), *(int*)((byte*)curFrameData + 44));
         }
 
         public unsafe bool WritePartOfCurrentFrameToFifo(FifoWrapper fifoBuffer, int newCurrentSize)
@@ -4984,7 +4984,7 @@ namespace MediaSuite.Encoder
                 this.LastError = Lang.GetText("TEXT_MIXEDENCODER_ERROR_AUDIOSPLITFIFOALLOC");
                 return false;
             }
-            fifoBuffer.FifoWrite(*(int*)((byte*)this.m_CurrentFrameData + 40) + newCurrentSize, remainingSize);
+            fifoBuffer.FifoWrite((byte*)(*(int*)((byte*)this.m_CurrentFrameData + 40) + newCurrentSize), remainingSize);
             // Bytes per second is channels times sample rate times 2, since the shift binds looser
             // than the multiply. For example, 2 channels at 48000 Hz gives 192000 bytes/s, so
             // keeping 19200 bytes is 0.1 s, or 100000 PTS units (microseconds).
