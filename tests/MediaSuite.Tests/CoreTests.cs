@@ -41,7 +41,7 @@ namespace MediaSuite.Tests
             using (NamedPipeClientStream client = new NamedPipeClientStream(".", name, PipeDirection.Out))
             {
                 client.Connect(5000);
-                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
                 client.Write(bytes, 0, bytes.Length);
             }
         }

@@ -74,6 +74,8 @@ public static unsafe class FFmpeg
     static FFmpeg()
     {
         NativeLibrary.SetDllImportResolver(typeof(FFmpeg).Assembly, Resolve);
+        // Errors only: the codecs' statistics are not the program's output.
+        av_log_set_level(16);
     }
 
     private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? searchPath)
