@@ -11,10 +11,15 @@ namespace MediaSuite.Core
     {
         public DependencyProperty Property { get; private set; }
 
+        /// <summary>
+        /// The setting behind the property, for readers that are not its owner.
+        /// </summary>
+        public SettingProperty Setting { get; private set; }
+
         public static SettingDependencyProperty Register(SettingProperty setting, Type ownerType)
         {
             PropertyMetadata metadata = new PropertyMetadata(SettingManager.GetSettingValue(setting), (d, e) => SettingManager.SetSettingValue(setting, e.NewValue));
-            return new SettingDependencyProperty { Property = DependencyProperty.Register(setting.Name, setting.Type, ownerType, metadata) };
+            return new SettingDependencyProperty { Property = DependencyProperty.Register(setting.Name, setting.Type, ownerType, metadata), Setting = setting };
         }
     }
 }

@@ -495,7 +495,7 @@ namespace InternetVideoDownloader
 		/// </summary>
 		void ShopBrowser_Navigated(object sender, NavigationEventArgs e)
 		{
-			mshtml.HTMLDocument doc = this.m_ShopBrowser.Document as mshtml.HTMLDocument;
+			dynamic doc = this.m_ShopBrowser.Document;
 			if(doc==null)return;
 			// Access to the HTML document goes through COM and can throw while the page is still
 			// changing, so failures are ignored.
@@ -764,14 +764,14 @@ namespace InternetVideoDownloader
 			string directory										= Path.GetDirectoryName(detailSource.OutputPath);
 			if (Directory.Exists(directory) == true)
 			{
-				Process.Start(directory);
+				Process.Start(new ProcessStartInfo(directory) { UseShellExecute = true });
 			}
 		}
 		#endregion
 
 		void Logo_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			Process.Start("http://www.mediashop.example");
+			Process.Start(new ProcessStartInfo("http://www.mediashop.example") { UseShellExecute = true });
 		}
 
 		/// <summary>
@@ -1114,7 +1114,7 @@ namespace InternetVideoDownloader
 
 			try
 			{
-				Process.Start(video.OutputPath);
+				Process.Start(new ProcessStartInfo(video.OutputPath) { UseShellExecute = true });
 			}
 			catch (Exception excep)
 			{
@@ -1159,7 +1159,7 @@ namespace InternetVideoDownloader
 
 			try
 			{
-				Process.Start(Path.GetDirectoryName(video.OutputPath));
+				Process.Start(new ProcessStartInfo(Path.GetDirectoryName(video.OutputPath)) { UseShellExecute = true });
 			}
 			catch (Exception excep)
 			{
@@ -1193,7 +1193,7 @@ namespace InternetVideoDownloader
 
 			try
 			{
-				Process.Start(video.OutputPath);
+				Process.Start(new ProcessStartInfo(video.OutputPath) { UseShellExecute = true });
 			}
 			catch (Exception excep)
 			{
@@ -1238,7 +1238,7 @@ namespace InternetVideoDownloader
 
 			try
 			{
-				Process.Start(Path.GetDirectoryName(video.OutputPath));
+				Process.Start(new ProcessStartInfo(Path.GetDirectoryName(video.OutputPath)) { UseShellExecute = true });
 			}
 			catch (Exception excep)
 			{
@@ -1425,7 +1425,7 @@ namespace InternetVideoDownloader
 			string directory										= Path.GetDirectoryName(detailSource.OutputPath);
 			if (Directory.Exists(directory) == true)
 			{
-				Process.Start(directory);
+				Process.Start(new ProcessStartInfo(directory) { UseShellExecute = true });
 			}
 
 		}
