@@ -170,6 +170,26 @@ namespace MediaSuite.Tests
             Assert.Equal(24, ((PictureHeader*)frame->Picture)->Height);
             Module1.aaz(frame->Picture, frame->PixelBuffer);
             Module1.delete(frame);
+
+            // Offsets move the times given; a start cap makes them count from its offset.
+            Module1.zc(decoder, 1000000);
+            frame = NextFrame(decoder, settings, 0);
+            Assert.Equal(1640000L, frame->Pts);
+            Module1.zc(decoder, 0);
+            Module1.abs(decoder);
+            Module1.zi(decoder, 500000);
+            long[] capped = new long[2];
+            for (int i = 0; i < 2; i++)
+            {
+                Module1.aaz(frame->Picture, frame->PixelBuffer);
+                Module1.delete(frame);
+                frame = NextFrame(decoder, settings, 0);
+                capped[i] = frame->Pts;
+            }
+            Assert.Equal(new[] { 500000L, 540000L }, capped);
+            Assert.Equal(580000ul, Module1.abn(decoder));
+            Module1.aaz(frame->Picture, frame->PixelBuffer);
+            Module1.delete(frame);
             Module1.nu(decoder, 1u);
             Module1.nv(settings, 1u);
         }

@@ -15,6 +15,11 @@ namespace MediaSuite.Tests
             set { this.m_CurrentFrameData = value; }
         }
 
+        public CTransition* Transition
+        {
+            get { return this.m_CurrentTransition; }
+        }
+
         public void SetFrameStep(int ptsIncrement, double secondsIncrement)
         {
             this.m_EncoderVideoPTSIncrement = ptsIncrement;
@@ -274,13 +279,19 @@ namespace MediaSuite.Tests
                 {
                     TransitionType.AccordionHorizontalDouble, TransitionType.BubblesStatic, TransitionType.PageFlipLeft,
                     TransitionType.Spin, TransitionType.CircleFill, TransitionType.RollLeft, TransitionType.Ripple,
-                    TransitionType.RollInTopLeft, TransitionType.SwingIn, TransitionType.WipeRight, TransitionType.AlphaBlend
+                    TransitionType.RollInTopLeft, TransitionType.SwingIn, TransitionType.AlphaBlend, TransitionType.WipeRight
                 };
+                double duration = 1.0;
                 foreach (TransitionType kind in kinds)
                 {
-                    Assert.True(encoder.BeginTransition(null, kind, 2.0), kind.ToString());
+                    Assert.True(encoder.BeginTransition(null, kind, ++duration), kind.ToString());
+                    Assert.Equal(duration, encoder.Transition->Duration);
+                    Assert.Equal(8, encoder.Transition->Width);
                 }
+                CWipeTransition* wipe = (CWipeTransition*)encoder.Transition;
+                Assert.Equal(3, wipe->Direction);
                 Assert.False(encoder.BeginTransition(null, TransitionType.None, 2.0));
+                Assert.True(encoder.Transition == null);
                 encoder.DeleteCurrentFrame(true);
             }
         }

@@ -135,6 +135,19 @@ public unsafe class DecoderEngine : IDisposable
         {
             return "The source has no stream to decode.";
         }
+        int* streams = (int*)NativeRuntime.New(2 * sizeof(int));
+        int count = 0;
+        if (this.m_videoStream >= 0)
+        {
+            streams[count++] = this.m_videoStream;
+        }
+        if (this.m_audioStream >= 0)
+        {
+            streams[count++] = this.m_audioStream;
+        }
+        settings->StreamsBegin = (int)streams;
+        settings->StreamsEnd = (int)(streams + count);
+        settings->StreamsCapacity = (int)(streams + 2);
         long duration = FFmpeg.Get<long>(format, FFmpeg.FMT_DURATION);
         settings->Duration = duration == FFmpeg.AV_NOPTS_VALUE ? 0 : duration / 1000000.0;
         if (this.m_videoStream >= 0)
@@ -225,8 +238,7 @@ public unsafe class DecoderEngine : IDisposable
         settings->FrameRateDenominator = rate.den;
         this.m_frameDuration = 1000000L * rate.den / rate.num;
         decoder->VideoDurationPTS = StreamDuration(stream, this.m_videoTimeBase, settings->Duration);
-        PictureFormats.Name(this.m_options.PixelFormat);
-        return null;
+        return Enum.IsDefined(typeof(AVPixelFormat), this.m_options.PixelFormat) ? null : "Pixel format " + (int)this.m_options.PixelFormat + " is not supported.";
     }
 
     private string OpenAudio(CNativeDecoder* decoder, NativeDecoderSettings* settings)

@@ -11,11 +11,12 @@ public static unsafe partial class Module1
 
     /// <summary>
     /// AddDecoderStartCap: the next video and audio frames' source times become the streams'
-    /// start, so the times given count from the start-cap offsets.
+    /// start, so the times given count from the start-cap offsets, and the correction starts over.
     /// </summary>
     public static void abs(CNativeDecoder* decoder)
     {
         decoder->StartCapPending = 3;
+        abt(decoder);
     }
 
     /// <summary>
