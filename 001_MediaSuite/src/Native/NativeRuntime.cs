@@ -42,9 +42,26 @@ public static unsafe class NativeRuntime
                     m_nextHint = hint + length;
                     return block;
                 }
-                hint += GRANULARITY;
+                hint = NextFreeHint(hint, length);
             }
         }
+    }
+
+    /// <summary>
+    /// Past the end of a block of ours that the range meets, else one step on (a mapping that
+    /// is not ours).
+    /// </summary>
+    private static long NextFreeHint(long hint, long length)
+    {
+        foreach (KeyValuePair<IntPtr, long> block in m_sizes)
+        {
+            long start = (long)block.Key;
+            if (start < hint + length && hint < start + block.Value)
+            {
+                return start + block.Value;
+            }
+        }
+        return hint + GRANULARITY;
     }
 
     public static void Delete(void* block)
