@@ -93,7 +93,7 @@ public unsafe class DecoderEngine : IDisposable
         if (error != null)
         {
             Module1.nu(decoder, 1u);
-            NativeRuntime.Delete(settings);
+            Module1.nv(settings, 1u);
             return null;
         }
         *nativeSettings = settings;
