@@ -227,8 +227,16 @@ namespace MediaSuite.Tests
         }
 
         [Fact]
-        public void AMissingCodecFailsWithLastError()
+        public void AMissingCodecOrAnUnreadableSourceFailsWithTheReason()
         {
+            string guid = Guid.NewGuid().ToString();
+            MediaEncoder.SettingsDictionary[guid] = new MemoryHooks(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            NativeDecoderSettings* settings;
+            string error;
+            Assert.True(DecoderEngine.Open(guid, new DecoderOptions(), &settings, out error) == null);
+            Assert.True(settings == null);
+            Assert.StartsWith("The source could not be read", error);
+
             MemoryEncoderSettings output = new MemoryEncoderSettings();
             output.OutputFormat = "mp4";
             output.VideoCodecName = "no_such_codec";
