@@ -114,10 +114,9 @@ namespace InternetVideoDownloader
 		/// </summary>
 		public static string FetchMedia(HttpClient client, Uri url, string folder, int connections, CancellationToken token)
 		{
-			HttpResponseMessage response = client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token).GetAwaiter().GetResult();
+			HttpResponseMessage response = Get(client, url, token);
 			try
 			{
-				response.EnsureSuccessStatusCode();
 				string type = response.Content.Headers.ContentType == null ? "" : response.Content.Headers.ContentType.MediaType;
 				if (type == "text/html" || type == "application/xhtml+xml")
 				{
@@ -128,8 +127,7 @@ namespace InternetVideoDownloader
 					}
 					url = new Uri(url, link);
 					response.Dispose();
-					response = client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token).GetAwaiter().GetResult();
-					response.EnsureSuccessStatusCode();
+					response = Get(client, url, token);
 				}
 				string path = Path.Combine(folder, MediaFileName(url, response));
 				long length = response.Content.Headers.ContentLength ?? 0;
@@ -140,8 +138,7 @@ namespace InternetVideoDownloader
 					{
 						return path;
 					}
-					response = client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token).GetAwaiter().GetResult();
-					response.EnsureSuccessStatusCode();
+					response = Get(client, url, token);
 				}
 				using (Stream body = response.Content.ReadAsStreamAsync(token).GetAwaiter().GetResult())
 				using (FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write))
@@ -154,6 +151,19 @@ namespace InternetVideoDownloader
 			{
 				response.Dispose();
 			}
+		}
+
+		/// <summary>
+		/// The response headers of a successful GET; a failed one is disposed and throws.
+		/// </summary>
+		private static HttpResponseMessage Get(HttpClient client, Uri url, CancellationToken token)
+		{
+			HttpResponseMessage response = client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token).GetAwaiter().GetResult();
+			if (response.IsSuccessStatusCode == false)
+			{
+				response.Dispose();
+			}
+			return response.EnsureSuccessStatusCode();
 		}
 
 		private static string MediaFileName(Uri url, HttpResponseMessage response)

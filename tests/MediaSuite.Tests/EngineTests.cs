@@ -105,11 +105,11 @@ namespace MediaSuite.Tests
             return decoder;
         }
 
-        private static FrameData* NextFrame(CNativeDecoder* decoder, NativeDecoderSettings* settings, int mediaType)
+        private static FrameData* NextFrame(CNativeDecoder* decoder, int mediaType)
         {
             DecoderEngine engine = (DecoderEngine)NativeHandles.Get(decoder->Handle);
             FrameData* frame;
-            while ((frame = engine.Decode(decoder, settings)) != null && frame->MediaType != mediaType)
+            while ((frame = engine.Decode()) != null && frame->MediaType != mediaType)
             {
                 Module1.aax(frame->AudioBuffer);
                 Module1.aaz(frame->Picture, frame->PixelBuffer);
@@ -150,7 +150,7 @@ namespace MediaSuite.Tests
 
             int pictures = 0;
             FrameData* frame;
-            while ((frame = NextFrame(decoder, settings, 0)) != null)
+            while ((frame = NextFrame(decoder, 0)) != null)
             {
                 Assert.Equal(64, frame->Width);
                 Assert.Equal(pictures * 40000L, frame->Pts);
@@ -164,7 +164,7 @@ namespace MediaSuite.Tests
             Assert.True(Module1.abr(decoder, 0.6));
             Assert.False(settings->EOF);
             Assert.True(Module1.abq(decoder, 32, 24));
-            frame = NextFrame(decoder, settings, 0);
+            frame = NextFrame(decoder, 0);
             Assert.Equal(600000L, frame->Pts);
             Assert.Equal(32, frame->Width);
             Assert.Equal(24, ((PictureHeader*)frame->Picture)->Height);
@@ -173,7 +173,7 @@ namespace MediaSuite.Tests
 
             // Offsets move the times given; a start cap makes them count from its offset.
             Module1.zc(decoder, 1000000);
-            frame = NextFrame(decoder, settings, 0);
+            frame = NextFrame(decoder, 0);
             Assert.Equal(1640000L, frame->Pts);
             Module1.zc(decoder, 0);
             Module1.abs(decoder);
@@ -183,7 +183,7 @@ namespace MediaSuite.Tests
             {
                 Module1.aaz(frame->Picture, frame->PixelBuffer);
                 Module1.delete(frame);
-                frame = NextFrame(decoder, settings, 0);
+                frame = NextFrame(decoder, 0);
                 capped[i] = frame->Pts;
             }
             Assert.Equal(new[] { 500000L, 540000L }, capped);
@@ -215,7 +215,7 @@ namespace MediaSuite.Tests
             Assert.False(settings->HasVideo);
             long bytes = 0;
             FrameData* frame;
-            while ((frame = NextFrame(decoder, settings, 1)) != null)
+            while ((frame = NextFrame(decoder, 1)) != null)
             {
                 bytes += frame->AudioDataSize;
                 Module1.aax(frame->AudioBuffer);

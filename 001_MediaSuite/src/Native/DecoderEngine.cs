@@ -39,6 +39,7 @@ public unsafe class DecoderEngine : IDisposable
     private void* m_resampler;
     private void* m_packet;
     private void* m_frame;
+    private int m_outputPixelFormat;
     private int m_videoStream = -1;
     private int m_audioStream = -1;
     private AVRational m_videoTimeBase;
@@ -238,7 +239,12 @@ public unsafe class DecoderEngine : IDisposable
         settings->FrameRateDenominator = rate.den;
         this.m_frameDuration = 1000000L * rate.den / rate.num;
         decoder->VideoDurationPTS = StreamDuration(stream, this.m_videoTimeBase, settings->Duration);
-        return Enum.IsDefined(typeof(AVPixelFormat), this.m_options.PixelFormat) ? null : "Pixel format " + (int)this.m_options.PixelFormat + " is not supported.";
+        if (!Enum.IsDefined(typeof(AVPixelFormat), this.m_options.PixelFormat))
+        {
+            return "Pixel format " + (int)this.m_options.PixelFormat + " is not supported.";
+        }
+        this.m_outputPixelFormat = FFmpeg.av_get_pix_fmt(PictureFormats.Name(this.m_options.PixelFormat));
+        return null;
     }
 
     private string OpenAudio(CNativeDecoder* decoder, NativeDecoderSettings* settings)
@@ -290,8 +296,9 @@ public unsafe class DecoderEngine : IDisposable
     /// <summary>
     /// The next frame, or null at the end (EOF set) or on an error.
     /// </summary>
-    public FrameData* Decode(CNativeDecoder* decoder, NativeDecoderSettings* settings)
+    public FrameData* Decode()
     {
+        NativeDecoderSettings* settings = this.m_settings;
         while (this.m_ready.Count == 0)
         {
             if (settings->EOF)
@@ -300,7 +307,7 @@ public unsafe class DecoderEngine : IDisposable
             }
             if (this.m_draining)
             {
-                bool more = this.Receive(decoder, settings, this.m_videoCodec, true) | this.Receive(decoder, settings, this.m_audioCodec, false);
+                bool more = this.Receive(this.m_videoCodec, true) | this.Receive(this.m_audioCodec, false);
                 if (!more && this.m_ready.Count == 0)
                 {
                     settings->EOF = true;
@@ -325,7 +332,7 @@ public unsafe class DecoderEngine : IDisposable
             void* codec = index == this.m_videoStream ? this.m_videoCodec : index == this.m_audioStream ? this.m_audioCodec : null;
             if (codec != null && FFmpeg.avcodec_send_packet(codec, this.m_packet) >= 0)
             {
-                this.Receive(decoder, settings, codec, codec == this.m_videoCodec);
+                this.Receive(codec, codec == this.m_videoCodec);
             }
             FFmpeg.av_packet_unref(this.m_packet);
         }
@@ -335,13 +342,13 @@ public unsafe class DecoderEngine : IDisposable
     /// <summary>
     /// Takes every frame the codec has ready; true when it gave one.
     /// </summary>
-    private bool Receive(CNativeDecoder* decoder, NativeDecoderSettings* settings, void* codec, bool video)
+    private bool Receive(void* codec, bool video)
     {
         bool any = false;
         while (codec != null && FFmpeg.avcodec_receive_frame(codec, this.m_frame) >= 0)
         {
             any = true;
-            FrameData* frame = video ? this.ConvertPicture(decoder, settings) : this.ConvertSamples(decoder, settings);
+            FrameData* frame = video ? this.ConvertPicture() : this.ConvertSamples();
             if (frame != null)
             {
                 this.m_ready.Enqueue((IntPtr)frame);
@@ -370,8 +377,10 @@ public unsafe class DecoderEngine : IDisposable
         frame->NextSeconds = nextPts / 1000000.0;
     }
 
-    private FrameData* ConvertPicture(CNativeDecoder* decoder, NativeDecoderSettings* settings)
+    private FrameData* ConvertPicture()
     {
+        CNativeDecoder* decoder = this.m_decoder;
+        NativeDecoderSettings* settings = this.m_settings;
         long sourcePts = this.SourceTime(this.m_videoTimeBase);
         if (sourcePts + this.m_frameDuration / 2 < this.m_seekTarget)
         {
@@ -382,7 +391,7 @@ public unsafe class DecoderEngine : IDisposable
         AVPixelFormat format = this.m_options.PixelFormat;
         int sourceWidth = FFmpeg.Get<int>(this.m_frame, FFmpeg.FRAME_WIDTH);
         int sourceHeight = FFmpeg.Get<int>(this.m_frame, FFmpeg.FRAME_HEIGHT);
-        this.m_scaler = FFmpeg.sws_getCachedContext(this.m_scaler, sourceWidth, sourceHeight, FFmpeg.Get<int>(this.m_frame, FFmpeg.FRAME_FORMAT), width, height, FFmpeg.av_get_pix_fmt(PictureFormats.Name(format)), FFmpeg.SWS_BICUBIC, null, null, null);
+        this.m_scaler = FFmpeg.sws_getCachedContext(this.m_scaler, sourceWidth, sourceHeight, FFmpeg.Get<int>(this.m_frame, FFmpeg.FRAME_FORMAT), width, height, this.m_outputPixelFormat, FFmpeg.SWS_BICUBIC, null, null, null);
         FrameData* frame = this.NewFrame();
         byte* pixels = null;
         PictureHeader* picture = frame == null ? null : PictureFormats.Allocate(format, width, height, &pixels);
@@ -392,13 +401,8 @@ public unsafe class DecoderEngine : IDisposable
             return null;
         }
         byte** planes = stackalloc byte*[4];
-        int* lineSizes = stackalloc int[4];
-        for (int i = 0; i < 4; i++)
-        {
-            planes[i] = (byte*)picture->Planes[i];
-            lineSizes[i] = picture->LineSizes[i];
-        }
-        FFmpeg.sws_scale(this.m_scaler, (byte**)((byte*)this.m_frame + FFmpeg.FRAME_DATA), (int*)((byte*)this.m_frame + FFmpeg.FRAME_LINESIZE), 0, sourceHeight, planes, lineSizes);
+        picture->PlanePointers(planes);
+        FFmpeg.sws_scale(this.m_scaler, (byte**)((byte*)this.m_frame + FFmpeg.FRAME_DATA), (int*)((byte*)this.m_frame + FFmpeg.FRAME_LINESIZE), 0, sourceHeight, planes, picture->LineSizes);
         frame->MediaType = 0;
         frame->Picture = (int)picture;
         frame->PixelBuffer = (int)pixels;
@@ -416,8 +420,10 @@ public unsafe class DecoderEngine : IDisposable
         return frame;
     }
 
-    private FrameData* ConvertSamples(CNativeDecoder* decoder, NativeDecoderSettings* settings)
+    private FrameData* ConvertSamples()
     {
+        CNativeDecoder* decoder = this.m_decoder;
+        NativeDecoderSettings* settings = this.m_settings;
         int samples = FFmpeg.Get<int>(this.m_frame, FFmpeg.FRAME_NB_SAMPLES);
         long sourcePts = this.SourceTime(this.m_audioTimeBase);
         int channels = settings->AudioChannels;

@@ -299,13 +299,8 @@ public unsafe class EncoderEngine : IDisposable
         }
         this.m_scaler = FFmpeg.sws_getCachedContext(this.m_scaler, frame->Width, frame->Height, FFmpeg.av_get_pix_fmt(PictureFormats.Name(frame->PixelFormat)), width, height, format, FFmpeg.SWS_BICUBIC, null, null, null);
         byte** planes = stackalloc byte*[4];
-        int* lineSizes = stackalloc int[4];
-        for (int i = 0; i < 4; i++)
-        {
-            planes[i] = (byte*)picture->Planes[i];
-            lineSizes[i] = picture->LineSizes[i];
-        }
-        FFmpeg.sws_scale(this.m_scaler, planes, lineSizes, 0, frame->Height, (byte**)((byte*)output + FFmpeg.FRAME_DATA), (int*)((byte*)output + FFmpeg.FRAME_LINESIZE));
+        picture->PlanePointers(planes);
+        FFmpeg.sws_scale(this.m_scaler, planes, picture->LineSizes, 0, frame->Height, (byte**)((byte*)output + FFmpeg.FRAME_DATA), (int*)((byte*)output + FFmpeg.FRAME_LINESIZE));
         long pts = FFmpeg.av_rescale_q(frame->Pts, FFmpeg.MICROSECONDS, FFmpeg.Get<AVRational>(context, FFmpeg.CTX_TIME_BASE));
         if (pts <= this.m_lastVideoPts)
         {

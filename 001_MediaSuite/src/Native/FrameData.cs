@@ -78,6 +78,17 @@ public unsafe struct PictureHeader
     public int Width;
     public int Height;
     public AVPixelFormat PixelFormat;
+
+    /// <summary>
+    /// The plane addresses as the pointer array FFmpeg takes.
+    /// </summary>
+    public void PlanePointers(byte** planes)
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            planes[i] = (byte*)this.Planes[i];
+        }
+    }
 }
 
 public static unsafe class PictureFormats

@@ -97,7 +97,7 @@ namespace MediaSuite.Encoder
                 this.LastError = Lang.GetText("TEXT_MIXEDENCODER_ERROR_DECODERNOTFOUND");
                 return false;
             }
-            FrameData* frame = engine.Decode(settings.NativeDecoder, settings.NativeSettings);
+            FrameData* frame = engine.Decode();
             if (frame == null)
             {
                 if (!settings.NativeSettings->EOF)
