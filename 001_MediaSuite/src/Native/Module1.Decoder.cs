@@ -99,14 +99,7 @@ public static unsafe partial class Module1
     /// </summary>
     public static bool aav(CNativeDecoder* decoder, long pts)
     {
-        DecoderEngine engine = Engine(decoder);
-        if (engine == null || !engine.HasAudio)
-        {
-            return false;
-        }
-        decoder->AudioRemoved = false;
-        decoder->AudioSwitchPTS = pts;
-        return true;
+        return SwitchAudio(decoder, pts, false);
     }
 
     /// <summary>
@@ -114,12 +107,17 @@ public static unsafe partial class Module1
     /// </summary>
     public static bool aau(CNativeDecoder* decoder, long pts)
     {
+        return SwitchAudio(decoder, pts, true);
+    }
+
+    private static bool SwitchAudio(CNativeDecoder* decoder, long pts, bool removed)
+    {
         DecoderEngine engine = Engine(decoder);
         if (engine == null || !engine.HasAudio)
         {
             return false;
         }
-        decoder->AudioRemoved = true;
+        decoder->AudioRemoved = removed;
         decoder->AudioSwitchPTS = pts;
         return true;
     }
