@@ -121,6 +121,7 @@ namespace MediaSuite.Tests
                 Assert.False(encoder.LoadStoredFrame(shared.ID, false));
                 encoder.DeleteCurrentFrame(true);
                 Assert.True(encoder.Current == null);
+                encoder.DeleteCurrentFrame(true);
 
                 encoder.DeleteStoredFrame(copy.ID);
                 Assert.Equal(-1.0, encoder.GetStoredFrameTime(copy.ID));

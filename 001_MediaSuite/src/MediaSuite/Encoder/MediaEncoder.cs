@@ -4161,7 +4161,7 @@ namespace MediaSuite.Encoder
         {
             bool bWillForce = true;
             FrameData* curFrame = this.m_CurrentFrameData;
-            if (*((byte*)curFrame + 153) == 1 || forceDelete == bWillForce)
+            if (curFrame != null && (*((byte*)curFrame + 153) == 1 || forceDelete == bWillForce))
             {
                 FrameData* delete = curFrame;
                 int mediaType = *(int*)((byte*)delete + 4);
@@ -4880,6 +4880,7 @@ namespace MediaSuite.Encoder
             byte* mixBuffer = Module1.aat(frameSize);
             if (!audioFifoBuffer.FifoRead(mixBuffer, *(int*)((byte*)this.m_CurrentFrameData + 44)))
             {
+                Module1.aax(mixBuffer);
                 this.LastError = Lang.GetText("TEXT_MIXEDENCODER_ERROR_FIFOAUDIOREAD");
                 return MixAudioReturn.Error;
             }
@@ -5138,6 +5139,7 @@ namespace MediaSuite.Encoder
             int bytesPerSecond;
             if (queuedBuffer == null)
             {
+                Module1.delete(Root);
                 this.LastError = Lang.GetText("TEXT_MIXEDENCODER_ERROR_QUEUEDAUDIOFRAMEALLOC");
                 return null;
             }

@@ -40,6 +40,7 @@ namespace msclr.interop
                     disposable.Dispose();
                 }
             }
+            _clean_up_list.Clear();
         }
 
         /// <summary>
@@ -80,7 +81,7 @@ namespace msclr.interop
         }
 
         /// <summary>
-        /// Both branches free the same pointer, so calling this twice would free it twice.
+        /// Both branches free the same pointer, which is then cleared so a second call frees nothing.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -93,6 +94,7 @@ namespace msclr.interop
             {
                 ReleasePointer();
             }
+            _ptr = null;
         }
 
         public void Dispose()
@@ -129,8 +131,8 @@ namespace msclr.interop
         }
 
         /// <summary>
-        /// Both branches free the same buffer; the handle is not reset afterwards, so a second
-        /// dispose would free it again.
+        /// Both branches free the same buffer; the handle is then reset, so a second dispose frees
+        /// nothing.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -146,6 +148,7 @@ namespace msclr.interop
             {
                 FreeString();
             }
+            _ip = IntPtr.Zero;
         }
 
         public void Dispose()
