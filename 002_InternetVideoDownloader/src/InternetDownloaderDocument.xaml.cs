@@ -595,11 +595,16 @@ namespace InternetVideoDownloader
 			}
 			this.ConvertedFiles = downloadFileList;
 
-			// Downloads are cancelled after their paths are saved, so finished entries are still
-			// recorded.
+			// Downloads and conversions are cancelled after their paths are saved, so finished
+			// entries are still recorded.
+			m_DetailCheckTimer.Stop();
 			for (int i = 0; i < DownloadDetails.Count; i++)
 			{
 				DownloadDetails[i].Cancel();
+			}
+			for (int i = 0; i < this.ConverterDetails.Count; i++)
+			{
+				this.ConverterDetails[i].Cancel();
 			}
 
 			m_PipeServer.Close();
@@ -693,7 +698,7 @@ namespace InternetVideoDownloader
 						downloadDetails.IsCompleted						= true;
 						downloadDetails.Status                          = "Completed.";
 						downloadDetails.Filename						= Path.GetFileName(lastDownloadedFileList[i]);
-						m_LoadInfoQueue.Enqueue(lastDownloadedFileList[i]);
+						lock (m_LoadInfoQueue) m_LoadInfoQueue.Enqueue(lastDownloadedFileList[i]);
 						this.DownloadDetails.Add(downloadDetails);
 					}
 				}
@@ -719,7 +724,7 @@ namespace InternetVideoDownloader
 						downloadDetails.IsCompleted						= true;
 						downloadDetails.Status                          = "Completed.";
 						downloadDetails.Filename						= Path.GetFileName(lastDownloadedFileList[i]);
-						m_LoadInfoQueue.Enqueue(lastDownloadedFileList[i]);
+						lock (m_LoadInfoQueue) m_LoadInfoQueue.Enqueue(lastDownloadedFileList[i]);
 						this.ConverterDetails.Add(downloadDetails);
 					}
 				}
@@ -751,7 +756,7 @@ namespace InternetVideoDownloader
 			DownloaderDetails detailSource							= sender as DownloaderDetails;
 			if (detailSource == null)												return;
 
-			m_LoadInfoQueue.Enqueue(detailSource.OutputPath);
+			lock (m_LoadInfoQueue) m_LoadInfoQueue.Enqueue(detailSource.OutputPath);
 			if (m_LoadInfoThread.IsBusy == false)
 			{
 				m_LoadInfoThread.Run();
@@ -825,10 +830,14 @@ namespace InternetVideoDownloader
 		{
 			try
 			{
-				if (this.m_LoadInfoQueue.Count == 0)
-					return null;
+				string filepath;
+				lock (this.m_LoadInfoQueue)
+				{
+					if (this.m_LoadInfoQueue.Count == 0)
+						return null;
 
-				string filepath										= this.m_LoadInfoQueue.Dequeue();
+					filepath										= this.m_LoadInfoQueue.Dequeue();
+				}
 				if (filepath == null)
 					return null;
 
@@ -1412,7 +1421,7 @@ namespace InternetVideoDownloader
 			ConverterDetails detailSource							= sender as ConverterDetails;
 			if (detailSource == null)												return;
 
-			m_LoadInfoQueue.Enqueue(detailSource.OutputPath);
+			lock (m_LoadInfoQueue) m_LoadInfoQueue.Enqueue(detailSource.OutputPath);
 			if (m_LoadInfoThread.IsBusy == false)
 			{
 				m_LoadInfoThread.Run();
